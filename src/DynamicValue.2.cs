@@ -101,7 +101,7 @@ public partial class DynamicValue
                 if (!(doubleValue > -1d && doubleValue < 1.8446744073709552E+19))
                     flags |= 32;
                 if ((double) result >= 9.223372036854776E+18)
-                    result = (ulong) ((long) (ulong) ((double) (long) result - 9.223372036854776E+18) + long.MinValue);
+                    result = (ulong) ((long) (ulong) (doubleValue - 9.223372036854776E+18) + long.MinValue);
             }
             else if (!(doubleValue > -9.223372036854778E+18 && doubleValue < 9.223372036854776E+18))
             {
@@ -176,6 +176,11 @@ public partial class DynamicValue
     {
         private StackValue underlying;
         private Enum enumValue;
+
+        public EnumValue(Enum value) {
+            enumValue = value;
+            underlying = WrapEnum(value);
+        }
 
         public override float ToSingle() {
             return underlying.ToSingle();
@@ -276,6 +281,12 @@ public partial class DynamicValue
         private int secondaryKey;
         private byte kind;
 
+        public ExceptionHandler(byte kind, int first, int second) {
+            this.kind = kind;
+            primaryKey = first;
+            secondaryKey = second;
+        }
+
         public int GetSecondaryKey() {
             return secondaryKey;
         }
@@ -294,6 +305,12 @@ public partial class DynamicValue
         private List<ExceptionHandler> entries;
         private int secondaryKey;
         private int primaryKey;
+
+        public EntryTable(int primaryKey, int secondaryKey) {
+            this.primaryKey = primaryKey;
+            this.secondaryKey = secondaryKey;
+            entries = new List<ExceptionHandler>();
+        }
 
         public int GetPrimaryKey() {
             return primaryKey;
@@ -325,7 +342,7 @@ public partial class DynamicValue
     private sealed class OperandStack : ReaderBase
     {
         private int limit;
-        private List<StackValue> items;
+        private List<StackValue> items = new List<StackValue>();
 
         public void Add(StackValue value) {
             // Values are pushed as their handler, so a ValueNode pushes itself and a BoolValue is
@@ -387,6 +404,8 @@ public partial class DynamicValue
 
     private sealed partial class BoolValue : StackValue
     {
+        private bool isActive;
+
         public override StackValue Clone() {
             return new BoolValue(isActive);
         }

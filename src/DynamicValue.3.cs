@@ -7,6 +7,8 @@ public partial class DynamicValue
 {
 	private sealed partial class ConvertOp : DynamicValue.StackValue
 	{
+		private ushort F632740D;
+
 		public override int ToInt32()
 		{
 			return (int)this.F632740D;
@@ -44,7 +46,7 @@ public partial class DynamicValue
 			return new DynamicValue.ConvertOp(this.F632740D);
 		}
 
-		public override object __ne9ed90feccae01c020180e7d()
+		public override object GetValue()
 		{
 			return this.F632740D;
 		}
@@ -57,7 +59,7 @@ public partial class DynamicValue
 
 	private sealed class ArrayCreateOperand : DynamicValue.MemberAccessor
 	{
-		public override Type __nd15f358efde82cbad8c4e7af()
+		public override Type GetValueType()
 		{
 			return this.array.GetType().GetElementType();
 		}
@@ -70,7 +72,7 @@ public partial class DynamicValue
 		/// </summary>
 		public override void SetValue(object value)
 		{
-			switch (Type.GetTypeCode(this.__nd15f358efde82cbad8c4e7af()))
+			switch (Type.GetTypeCode(this.GetValueType()))
 			{
 			case TypeCode.Char:
 				value = Convert.ToChar(value);
@@ -105,7 +107,7 @@ public partial class DynamicValue
 			this.array.SetValue(value, this.index);
 		}
 
-		public override object __ne9ed90feccae01c020180e7d()
+		public override object GetValue()
 		{
 			return this.array.GetValue(this.index);
 		}
@@ -145,12 +147,17 @@ public partial class DynamicValue
 	{
 		private short value;
 
-		public override System.Type __nd15f358efde82cbad8c4e7af()
+		public ConstantOp(short value)
+		{
+			this.value = value;
+		}
+
+		public override System.Type GetValueType()
 		{
 			return typeof(short);
 		}
 
-		public override short __n22a817a97daefe5040c7797a()
+		public override short ToInt16()
 		{
 			return this.value;
 		}
@@ -210,7 +217,7 @@ public partial class DynamicValue
 			return (sbyte)this.value;
 		}
 
-		public override object __ne9ed90feccae01c020180e7d()
+		public override object GetValue()
 		{
 			return this.value;
 		}
@@ -228,7 +235,7 @@ public partial class DynamicValue
 			return (ushort)this.value;
 		}
 
-		public override object __ne9ed90feccae01c020180e7d()
+		public override object GetValue()
 		{
 			return this.value;
 		}
@@ -280,7 +287,7 @@ public partial class DynamicValue
 			return new DynamicValue.Int32Value(num);
 		}
 
-		public override Type __nd15f358efde82cbad8c4e7af()
+		public override Type GetValueType()
 		{
 			return typeof(byte);
 		}
@@ -290,7 +297,7 @@ public partial class DynamicValue
 			return new DynamicValue.ByteValue(this.value);
 		}
 
-		public override short __n22a817a97daefe5040c7797a()
+		public override short ToInt16()
 		{
 			return (short)this.value;
 		}
@@ -319,12 +326,18 @@ public partial class DynamicValue
 
 		private UIntPtr address;
 
+		public ConstantFactory(UIntPtr address)
+		{
+			this.address = address;
+			this.inner = DynamicValue.ConstantFactory.FromUIntPtr(address);
+		}
+
 		public override byte ToByte()
 		{
 			return this.inner.ToByte();
 		}
 
-		public override object __ne9ed90feccae01c020180e7d()
+		public override object GetValue()
 		{
 			return this.address;
 		}
@@ -391,9 +404,9 @@ public partial class DynamicValue
 			return this.inner.ToInt64();
 		}
 
-		public override short __n22a817a97daefe5040c7797a()
+		public override short ToInt16()
 		{
-			return this.inner.__n22a817a97daefe5040c7797a();
+			return this.inner.ToInt16();
 		}
 
 		public override uint ToUInt32()
@@ -411,7 +424,7 @@ public partial class DynamicValue
 			return this.address;
 		}
 
-		public override Type __nd15f358efde82cbad8c4e7af()
+		public override Type GetValueType()
 		{
 			return typeof(UIntPtr);
 		}
@@ -446,6 +459,12 @@ public partial class DynamicValue
 
 		private FieldInfo field;
 
+		public FieldLoad(FieldInfo field, object target)
+		{
+			this.field = field;
+			this.target = target;
+		}
+
 		/// <summary>
 		/// The field must hold a ReaderBase, and the value must be a boxed int, or the casts throw.
 		/// </summary>
@@ -455,7 +474,7 @@ public partial class DynamicValue
 			reader.SetIndex((int)value);
 		}
 
-		public override object __ne9ed90feccae01c020180e7d()
+		public override object GetValue()
 		{
 			DynamicValue.ReaderBase reader = (DynamicValue.ReaderBase)this.field.GetValue(this.target);
 			return reader.GetIndex();
@@ -466,7 +485,7 @@ public partial class DynamicValue
 			return new DynamicValue.FieldLoad(this.field, this.target);
 		}
 
-		public override Type __nd15f358efde82cbad8c4e7af()
+		public override Type GetValueType()
 		{
 			return typeof(int);
 		}
@@ -475,6 +494,11 @@ public partial class DynamicValue
 	private sealed partial class SByteValue : DynamicValue.StackValue
 	{
 		private sbyte value;
+
+		public SByteValue(sbyte value)
+		{
+			this.value = value;
+		}
 
 		public override DynamicValue.StackValue Clone()
 		{
@@ -510,7 +534,7 @@ public partial class DynamicValue
 			return source;
 		}
 
-		public override short __n22a817a97daefe5040c7797a()
+		public override short ToInt16()
 		{
 			return this.value;
 		}
@@ -535,7 +559,7 @@ public partial class DynamicValue
 			return new DynamicValue.Int32Value(this.ToInt32());
 		}
 
-		public override object __ne9ed90feccae01c020180e7d()
+		public override object GetValue()
 		{
 			return this.value;
 		}
@@ -545,7 +569,7 @@ public partial class DynamicValue
 			return this.value;
 		}
 
-		public override Type __nd15f358efde82cbad8c4e7af()
+		public override Type GetValueType()
 		{
 			return typeof(sbyte);
 		}
@@ -556,6 +580,12 @@ public partial class DynamicValue
 		private Type elementType;
 
 		private object pointer;
+
+		public PointerValue(object pointer, Type elementType)
+		{
+			this.pointer = pointer;
+			this.elementType = elementType;
+		}
 
 		public override void SetValue(object value)
 		{
@@ -569,7 +599,7 @@ public partial class DynamicValue
 			return new DynamicValue.ValueOps(address);
 		}
 
-		public override Type __nd15f358efde82cbad8c4e7af()
+		public override Type GetValueType()
 		{
 			return this.elementType;
 		}
@@ -579,7 +609,7 @@ public partial class DynamicValue
 			return new DynamicValue.PointerValue(this.pointer, this.elementType);
 		}
 
-		public override object __ne9ed90feccae01c020180e7d()
+		public override object GetValue()
 		{
 			return this.pointer;
 		}
@@ -595,12 +625,12 @@ public partial class DynamicValue
 		public override void SetValue(object value)
 		{
 			this.source.SetValue(value);
-			this.destination.SetValue(this.source.__ne9ed90feccae01c020180e7d());
+			this.destination.SetValue(this.source.GetValue());
 		}
 
-		public override Type __nd15f358efde82cbad8c4e7af()
+		public override Type GetValueType()
 		{
-			return this.source.__nd15f358efde82cbad8c4e7af();
+			return this.source.GetValueType();
 		}
 
 		public override DynamicValue.StackValue Clone()
@@ -608,9 +638,9 @@ public partial class DynamicValue
 			return new DynamicValue.PairValue(this.source, this.destination);
 		}
 
-		public override object __ne9ed90feccae01c020180e7d()
+		public override object GetValue()
 		{
-			return this.source.__ne9ed90feccae01c020180e7d();
+			return this.source.GetValue();
 		}
 
 		public PairValue(DynamicValue.StackValue source, DynamicValue.StackValue destination)
@@ -637,7 +667,7 @@ public partial class DynamicValue
 
 	private sealed class ArgumentScope : IDisposable
 	{
-		private List<GCHandle> handles;
+		private List<GCHandle> handles = new List<GCHandle>();
 
 		/// <summary>
 		/// Frees every pinned handle and then empties the list, so a second Dispose frees nothing
@@ -677,7 +707,12 @@ public partial class DynamicValue
 	{
 		private MethodBase method;
 
-		public override object __ne9ed90feccae01c020180e7d()
+		public MethodCallOp(MethodBase method)
+		{
+			this.method = method;
+		}
+
+		public override object GetValue()
 		{
 			return this.method;
 		}
@@ -697,7 +732,7 @@ public partial class DynamicValue
 			return this.method.MethodHandle.GetFunctionPointer();
 		}
 
-		public override Type __nd15f358efde82cbad8c4e7af()
+		public override Type GetValueType()
 		{
 			return typeof(MethodBase);
 		}
@@ -706,5 +741,25 @@ public partial class DynamicValue
 	private sealed partial class ObjectValue : DynamicValue.ValueNode
 	{
 		private object payload;
+
+		public ObjectValue(object payload)
+		{
+			this.payload = payload;
+		}
+
+		public override object GetValue()
+		{
+			return this.payload;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.payload = value;
+		}
+
+		public override DynamicValue.StackValue Clone()
+		{
+			return new DynamicValue.ObjectValue(this.payload);
+		}
 	}
 }
