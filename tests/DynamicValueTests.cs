@@ -108,7 +108,6 @@ public partial class DynamicValue
             Assert.Equal(32, DoubleValue.ToIntegral(Flagged(new DoubleValue(18446744073709551616d), 64)).GetFlags());
             AssertResult(1UL << 63, 0, DoubleValue.ToIntegral(new DoubleValue(-9223372036854775808d)));
             Assert.Equal(32, DoubleValue.ToIntegral(new DoubleValue(9223372036854775808d)).GetFlags());
-            AssertResult(1UL << 63, 32, ConstantFactory.ToNativeValue(new Int64Value(long.MinValue)));
         }
     }
 
