@@ -55,8 +55,8 @@ public partial class DynamicValue
             return new DoubleValue(number);
         }
         public static StackValue FromValue(StackValue source) {
-            double myDouble = source.ToDouble();
-            return new DoubleValue(myDouble);
+            double value = source.ToDouble();
+            return new DoubleValue(value);
         }
         public override float ToSingle() {
             return (float) number;
@@ -68,8 +68,8 @@ public partial class DynamicValue
             return new DoubleValue(dividend / divisor);
         }
         public static StackValue Negate(StackValue source) {
-            double myDouble = source.ToDouble();
-            return new DoubleValue(-myDouble);
+            double value = source.ToDouble();
+            return new DoubleValue(-value);
         }
         public override IntPtr ToIntPtr() {
             long result;
@@ -404,26 +404,26 @@ public partial class DynamicValue
 
     private sealed partial class BoolValue : StackValue
     {
-        private bool isActive;
+        private bool value;
 
         public override StackValue Clone() {
-            return new BoolValue(isActive);
+            return new BoolValue(value);
         }
         public override ValueNode GetHandler() {
             return new Int32Value(ToInt32());
         }
         public override object GetValue() {
-            return isActive;
+            return value;
         }
         public override int ToInt32() {
-            return isActive ? 1 : 0;
+            return value ? 1 : 0;
         }
         public override void SetValue(object value) {
             // Convert.ToBoolean treats null as false and any nonzero number as true.
-            isActive = System.Convert.ToBoolean(value);
+            this.value = System.Convert.ToBoolean(value);
         }
         public BoolValue(bool value) {
-            isActive = value;
+            this.value = value;
         }
     }
 }

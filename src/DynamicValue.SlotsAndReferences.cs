@@ -5,13 +5,13 @@ using System.Runtime.InteropServices;
 
 public partial class DynamicValue
 {
-	private sealed partial class ConvertOp : DynamicValue.StackValue
+	private sealed partial class UInt16Value : DynamicValue.StackValue
 	{
-		private ushort F632740D;
+		private ushort value;
 
 		public override int ToInt32()
 		{
-			return (int)this.F632740D;
+			return (int)this.value;
 		}
 
 		/// <summary>
@@ -20,17 +20,17 @@ public partial class DynamicValue
 		/// </summary>
 		public override void SetValue(object value)
 		{
-			this.F632740D = Convert.ToUInt16(value);
+			this.value = Convert.ToUInt16(value);
 		}
 
 		public override uint ToUInt32()
 		{
-			return (uint)this.F632740D;
+			return (uint)this.value;
 		}
 
 		public override ushort ToUInt16()
 		{
-			return this.F632740D;
+			return this.value;
 		}
 
 		/// <summary>
@@ -43,21 +43,21 @@ public partial class DynamicValue
 
 		public override DynamicValue.StackValue Clone()
 		{
-			return new DynamicValue.ConvertOp(this.F632740D);
+			return new DynamicValue.UInt16Value(this.value);
 		}
 
 		public override object GetValue()
 		{
-			return this.F632740D;
+			return this.value;
 		}
 
-		public ConvertOp(ushort value)
+		public UInt16Value(ushort value)
 		{
-			this.F632740D = value;
+			this.value = value;
 		}
 	}
 
-	private sealed class ArrayCreateOperand : DynamicValue.MemberAccessor
+	private sealed class ArrayElement : DynamicValue.MemberAccessor
 	{
 		public override Type GetValueType()
 		{
@@ -114,10 +114,10 @@ public partial class DynamicValue
 
 		public override DynamicValue.StackValue Clone()
 		{
-			return new DynamicValue.ArrayCreateOperand(this.array, this.index);
+			return new DynamicValue.ArrayElement(this.array, this.index);
 		}
 
-		public ArrayCreateOperand(Array array, int index)
+		public ArrayElement(Array array, int index)
 		{
 			this.array = array;
 			this.index = index;
@@ -143,11 +143,11 @@ public partial class DynamicValue
 		}
 	}
 
-	private sealed partial class ConstantOp : DynamicValue.StackValue
+	private sealed partial class Int16Value : DynamicValue.StackValue
 	{
 		private short value;
 
-		public ConstantOp(short value)
+		public Int16Value(short value)
 		{
 			this.value = value;
 		}
@@ -204,7 +204,7 @@ public partial class DynamicValue
 
 		public override DynamicValue.StackValue Clone()
 		{
-			return new DynamicValue.ConstantOp(this.value);
+			return new DynamicValue.Int16Value(this.value);
 		}
 
 		public override DynamicValue.ValueNode GetHandler()
@@ -320,16 +320,16 @@ public partial class DynamicValue
 		private byte value;
 	}
 
-	private sealed partial class ConstantFactory : DynamicValue.ValueNode
+	private sealed partial class UIntPtrValue : DynamicValue.ValueNode
 	{
 		private DynamicValue.StackValue inner;
 
 		private UIntPtr address;
 
-		public ConstantFactory(UIntPtr address)
+		public UIntPtrValue(UIntPtr address)
 		{
 			this.address = address;
-			this.inner = DynamicValue.ConstantFactory.FromUIntPtr(address);
+			this.inner = DynamicValue.UIntPtrValue.FromUIntPtr(address);
 		}
 
 		public override byte ToByte()
@@ -349,7 +349,7 @@ public partial class DynamicValue
 		public override void SetValue(object value)
 		{
 			this.address = (UIntPtr)value;
-			this.inner = DynamicValue.ConstantFactory.FromUIntPtr(this.address);
+			this.inner = DynamicValue.UIntPtrValue.FromUIntPtr(this.address);
 		}
 
 		public override int ToInt32()
@@ -382,7 +382,7 @@ public partial class DynamicValue
 
 		public override DynamicValue.StackValue Clone()
 		{
-			return new DynamicValue.ConstantFactory(this.address);
+			return new DynamicValue.UIntPtrValue(this.address);
 		}
 
 		/// <summary>
@@ -596,7 +596,7 @@ public partial class DynamicValue
 		{
 			// A null pointer is mapped to IntPtr.Zero rather than being unboxed.
 			IntPtr address = (this.pointer != null) ? new IntPtr(Pointer.Unbox(this.pointer)) : IntPtr.Zero;
-			return new DynamicValue.ValueOps(address);
+			return new DynamicValue.IntPtrValue(address);
 		}
 
 		public override Type GetValueType()
@@ -703,11 +703,11 @@ public partial class DynamicValue
 		}
 	}
 
-	private sealed partial class MethodCallOp : DynamicValue.ValueNode
+	private sealed partial class MethodValue : DynamicValue.ValueNode
 	{
 		private MethodBase method;
 
-		public MethodCallOp(MethodBase method)
+		public MethodValue(MethodBase method)
 		{
 			this.method = method;
 		}
@@ -724,7 +724,7 @@ public partial class DynamicValue
 
 		public override DynamicValue.StackValue Clone()
 		{
-			return new DynamicValue.MethodCallOp(this.method);
+			return new DynamicValue.MethodValue(this.method);
 		}
 
 		public override IntPtr ToIntPtr()

@@ -305,11 +305,11 @@ public partial class DynamicValue
         }
     }
 
-    private sealed class ValueOps : ValueNode
+    private sealed class IntPtrValue : ValueNode
     {
         private IntPtr address;
 
-        public ValueOps(IntPtr address) {
+        public IntPtrValue(IntPtr address) {
             this.address = address;
         }
 
@@ -320,7 +320,7 @@ public partial class DynamicValue
             address = (IntPtr) value;
         }
         public override StackValue Clone() {
-            return new ValueOps(address);
+            return new IntPtrValue(address);
         }
     }
 

@@ -24,15 +24,15 @@ public partial class DynamicValue
             Assert.Equal((sbyte) -56, slot.ToSByte());
             Assert.Equal(typeof(byte), slot.GetValueType());
             Assert.Equal((ushort) 65535, new SByteValue(-1).ToUInt16());
-            Assert.Equal(4294967295u, new ConstantOp(-1).Clone().ToUInt32());
-            Assert.Equal((ushort) 65535, new ConvertOp(65535).Clone().GetValue());
+            Assert.Equal(4294967295u, new Int16Value(-1).Clone().ToUInt32());
+            Assert.Equal((ushort) 65535, new UInt16Value(65535).Clone().GetValue());
             Assert.Equal(1, new BoolValue(true).Clone().ToInt32());
             Assert.Equal(DayOfWeek.Friday, new EnumValue(DayOfWeek.Friday).Clone().GetValue());
             Assert.Equal(5L, new EnumValue(DayOfWeek.Friday).ToInt64());
             Assert.Equal('\u0002', new DoubleValue(2.75).Clone().ToChar());
-            Assert.Equal((short) 7, new ConstantFactory(new UIntPtr(7)).Clone().ToInt16());
+            Assert.Equal((short) 7, new UIntPtrValue(new UIntPtr(7)).Clone().ToInt16());
             var method = typeof(SlotTests).GetMethod(nameof(SlotsReadBackInOtherWidthsAndClone));
-            Assert.Same(method, new MethodCallOp(method).Clone().GetValue());
+            Assert.Same(method, new MethodValue(method).Clone().GetValue());
             Assert.Equal("x", new ObjectValue("x").Clone().GetValue());
             Assert.Equal(18446744073709551615UL, new Int32Value(-1).Clone().ToUInt64());
             Assert.Equal(1, new Int64Value(0x100000001L).Clone().ToInt32());
@@ -42,7 +42,7 @@ public partial class DynamicValue
         public void UnsupportedAndOutOfRangeValuesThrow() {
             Assert.Equal(-1, new EnumValue(Wide.Max).ToInt32());
             Assert.Throws<ArgumentException>(() => new EnumValue(Wide.Max).SetValue(null));
-            Assert.Throws<OverflowException>(() => new ConvertOp(0).SetValue(70000));
+            Assert.Throws<OverflowException>(() => new UInt16Value(0).SetValue(70000));
             Assert.Throws<InvalidOperationException>(() => new BoolValue(true).ToDouble());
         }
     }
@@ -62,7 +62,7 @@ public partial class DynamicValue
             Assert.Null(stack.GetAt(0));
             Assert.Equal(1, Assert.IsType<Int32Value>(stack.GetAt(2)).ToInt32());
             Assert.Equal(-3, Assert.IsType<Int32Value>(stack.GetAt(3)).ToInt32());
-            Assert.Equal(new IntPtr(1234), Assert.IsType<ValueOps>(stack.GetAt(-1)).GetValue());
+            Assert.Equal(new IntPtr(1234), Assert.IsType<IntPtrValue>(stack.GetAt(-1)).GetValue());
             Assert.Same(top, stack.PeekLast());
             stack.SetAt(-1, top);
             Assert.Same(top, stack.GetAt(4));
@@ -87,11 +87,11 @@ public partial class DynamicValue
         [Fact]
         public void CheckedConversionsSetOverflowFlag() {
             AssertResult(10000000000000000000UL, 0, DoubleValue.ToIntegral(Flagged(new DoubleValue(1e19), 64)));
-            AssertResult(unchecked((ulong) -25536), 32, ConstantOp.ToShortValue(new Int32Value(40000)));
+            AssertResult(unchecked((ulong) -25536), 32, Int16Value.ToShortValue(new Int32Value(40000)));
             AssertResult(200, 32, ByteValue.ToByteValue(new Int32Value(200)));
             AssertResult(unchecked((ulong) -56), 32, SByteValue.ToSByteValue(new Int32Value(200)));
-            AssertResult(ulong.MaxValue, 32, ConstantFactory.ToNativeValue(new Int32Value(-1)));
-            AssertResult(ulong.MaxValue, 0, ConstantFactory.ToNativeValue(Flagged(new Int32Value(-1), 64)));
+            AssertResult(ulong.MaxValue, 32, UIntPtrValue.ToNativeValue(new Int32Value(-1)));
+            AssertResult(ulong.MaxValue, 0, UIntPtrValue.ToNativeValue(Flagged(new Int32Value(-1), 64)));
         }
 
         [Fact]
@@ -101,8 +101,8 @@ public partial class DynamicValue
             Assert.Equal(0, ByteValue.ToByteValue(Flagged(new Int32Value(255), 64)).GetFlags());
             Assert.Equal(32, ByteValue.ToByteValue(Flagged(new Int32Value(256), 64)).GetFlags());
             Assert.Equal(0, ByteValue.ToByteValue(new Int32Value(127)).GetFlags());
-            Assert.Equal(32, ConstantOp.ToShortValue(new Int32Value(32768)).GetFlags());
-            Assert.Equal(0, ConstantOp.ToShortValue(new Int32Value(32767)).GetFlags());
+            Assert.Equal(32, Int16Value.ToShortValue(new Int32Value(32768)).GetFlags());
+            Assert.Equal(0, Int16Value.ToShortValue(new Int32Value(32767)).GetFlags());
             AssertResult(0, 0, DoubleValue.ToIntegral(Flagged(new DoubleValue(-0.5), 64)));
             Assert.Equal(32, DoubleValue.ToIntegral(Flagged(new DoubleValue(-1), 64)).GetFlags());
             Assert.Equal(32, DoubleValue.ToIntegral(Flagged(new DoubleValue(18446744073709551616d), 64)).GetFlags());
@@ -146,7 +146,7 @@ public partial class DynamicValue
         [Fact]
         public void ReferencesWriteThrough() {
             var bytes = new byte[2];
-            var element = new ArrayCreateOperand(bytes, 1);
+            var element = new ArrayElement(bytes, 1);
             element.SetValue(200);
             Assert.Equal((byte) 200, bytes[1]);
             var copy = new ObjectValue(null);
@@ -162,14 +162,14 @@ public partial class DynamicValue
         public void SynchronizedValuePassesToInner() {
             var points = new Point[1];
             var x = typeof(Point).GetField("X");
-            var synchronized = new SynchronizedValue(new ArrayCreateOperand(points, 0));
+            var synchronized = new SynchronizedValue(new ArrayElement(points, 0));
             synchronized.SetFieldValue(x, 5);
             Assert.Equal(5, points[0].X);
             Assert.Equal(5, synchronized.GetFieldValue(x));
             synchronized.SetValue(new Point());
             Assert.Equal(0, ((Point) synchronized.GetValue()).X);
             Assert.Throws<InvalidOperationException>(() => synchronized.Clone());
-            Assert.Throws<OverflowException>(() => new ArrayCreateOperand(new byte[1], 0).SetValue(300));
+            Assert.Throws<OverflowException>(() => new ArrayElement(new byte[1], 0).SetValue(300));
         }
     }
 
