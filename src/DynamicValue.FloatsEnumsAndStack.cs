@@ -83,10 +83,10 @@ public partial class DynamicValue
         }
         public override bool ToBoolean() {
             // Any nonzero value, NaN included, is true.
-            return System.Convert.ToBoolean(number);
+            return Convert.ToBoolean(number);
         }
         public override char ToChar() {
-            return (char) (ushort) number;
+            return (char) number;
         }
         public static StackValue ToIntegral(StackValue source) {
             double doubleValue = source.ToDouble();
@@ -420,7 +420,7 @@ public partial class DynamicValue
         }
         public override void SetValue(object value) {
             // Convert.ToBoolean treats null as false and any nonzero number as true.
-            this.value = System.Convert.ToBoolean(value);
+            this.value = Convert.ToBoolean(value);
         }
         public BoolValue(bool value) {
             this.value = value;

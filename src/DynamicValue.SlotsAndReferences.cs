@@ -11,7 +11,7 @@ public partial class DynamicValue
 
 		public override int ToInt32()
 		{
-			return (int)this.value;
+			return this.value;
 		}
 
 		/// <summary>
@@ -25,7 +25,7 @@ public partial class DynamicValue
 
 		public override uint ToUInt32()
 		{
-			return (uint)this.value;
+			return this.value;
 		}
 
 		public override ushort ToUInt16()
@@ -130,10 +130,6 @@ public partial class DynamicValue
 
 	private abstract class MemberAccessor : DynamicValue.ValueNode
 	{
-		protected MemberAccessor()
-		{
-		}
-
 		/// <summary>
 		/// Every member accessor reports non-zero, whatever value it refers to.
 		/// </summary>
@@ -152,7 +148,7 @@ public partial class DynamicValue
 			this.value = value;
 		}
 
-		public override System.Type GetValueType()
+		public override Type GetValueType()
 		{
 			return typeof(short);
 		}
@@ -172,7 +168,7 @@ public partial class DynamicValue
 
 		public override int ToInt32()
 		{
-			return (int)this.value;
+			return this.value;
 		}
 
 		public override uint ToUInt32()
@@ -193,7 +189,7 @@ public partial class DynamicValue
 		{
 			ulong raw = source.ToUInt64();
 			int flags = 0;
-			if (raw > 32767UL)
+			if (raw > (ulong)short.MaxValue)
 			{
 				flags |= 32;
 			}
@@ -232,7 +228,7 @@ public partial class DynamicValue
 	{
 		public override ushort ToUInt16()
 		{
-			return (ushort)this.value;
+			return this.value;
 		}
 
 		public override object GetValue()
@@ -252,23 +248,23 @@ public partial class DynamicValue
 			int flags = 0;
 			if (isUnsigned)
 			{
-				if (raw > 255UL)
+				if (raw > byte.MaxValue)
 				{
 					flags |= 32;
 				}
 			}
-			else if (raw > 127UL)
+			else if (raw > (ulong)sbyte.MaxValue)
 			{
 				flags |= 32;
 			}
-			source = new DynamicValue.Int32Value((byte)raw);
-			source.SetFlags(flags);
-			return source;
+			DynamicValue.StackValue result = new DynamicValue.Int32Value((byte)raw);
+			result.SetFlags(flags);
+			return result;
 		}
 
 		public override int ToInt32()
 		{
-			return (int)this.value;
+			return this.value;
 		}
 
 		public override byte ToByte()
@@ -283,8 +279,7 @@ public partial class DynamicValue
 
 		public override DynamicValue.ValueNode GetHandler()
 		{
-			int num = this.ToInt32();
-			return new DynamicValue.Int32Value(num);
+			return new DynamicValue.Int32Value(this.ToInt32());
 		}
 
 		public override Type GetValueType()
@@ -299,12 +294,12 @@ public partial class DynamicValue
 
 		public override short ToInt16()
 		{
-			return (short)this.value;
+			return this.value;
 		}
 
 		public override uint ToUInt32()
 		{
-			return (uint)this.value;
+			return this.value;
 		}
 
 		public override void SetValue(object value)
@@ -391,8 +386,7 @@ public partial class DynamicValue
 		/// </summary>
 		public static DynamicValue.StackValue ToNativeValue(DynamicValue.StackValue source)
 		{
-			bool flag = IntPtr.Size != 4;
-			if (flag)
+			if (IntPtr.Size != 4)
 			{
 				return DynamicValue.UInt64Value.ConvertToSigned(source);
 			}
@@ -525,13 +519,13 @@ public partial class DynamicValue
 		{
 			ulong raw = source.ToUInt64();
 			int flags = 0;
-			if (raw > 127UL)
+			if (raw > (ulong)sbyte.MaxValue)
 			{
 				flags |= 32;
 			}
-			source = new DynamicValue.Int32Value((sbyte)raw);
-			source.SetFlags(flags);
-			return source;
+			DynamicValue.StackValue result = new DynamicValue.Int32Value((sbyte)raw);
+			result.SetFlags(flags);
+			return result;
 		}
 
 		public override short ToInt16()
@@ -659,10 +653,6 @@ public partial class DynamicValue
 		public abstract void SetIndex(int index);
 
 		public abstract int GetIndex();
-
-		protected ReaderBase()
-		{
-		}
 	}
 
 	private sealed class ArgumentScope : IDisposable
@@ -675,18 +665,9 @@ public partial class DynamicValue
 		/// </summary>
 		public void Dispose()
 		{
-			List<GCHandle>.Enumerator enumerator = this.handles.GetEnumerator();
-			try
+			foreach (GCHandle handle in this.handles)
 			{
-				while (enumerator.MoveNext())
-				{
-					GCHandle current = enumerator.Current;
-					current.Free();
-				}
-			}
-			finally
-			{
-				enumerator.Dispose();
+				handle.Free();
 			}
 			this.handles.Clear();
 		}
